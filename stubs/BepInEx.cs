@@ -76,9 +76,10 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int eq = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-                else if (!line.StartsWith("#") && line.Contains('='))
-                    stored[section + "." + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && eq >= 0)
+                    stored[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
         }
 
