@@ -75,7 +75,7 @@ namespace GrudgeLog
         /// <summary>
         /// Instance members only, so static death methods are never patched.
         /// </summary>
-        const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        const BindingFlags InstanceMembers = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         const BindingFlags AnyMember = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         static MemberInfo heightMember;
@@ -136,7 +136,7 @@ namespace GrudgeLog
             int patched = 0;
             // DeclaredOnly skips inherited methods. Every overload whose name is listed gets
             // patched.
-            foreach (MethodInfo m in playerType.GetMethods(All | BindingFlags.DeclaredOnly))
+            foreach (MethodInfo m in playerType.GetMethods(InstanceMembers | BindingFlags.DeclaredOnly))
             {
                 // The match is exact and case-sensitive.
                 if (!wanted.Contains(m.Name)) continue;
@@ -155,7 +155,7 @@ namespace GrudgeLog
             if (patched == 0)
             {
                 Log.LogWarning("В " + playerType.Name + " нет методов " + DeathMethodNames.Value + ". Кандидаты:");
-                foreach (MethodInfo m in playerType.GetMethods(All | BindingFlags.DeclaredOnly)
+                foreach (MethodInfo m in playerType.GetMethods(InstanceMembers | BindingFlags.DeclaredOnly)
                          .Where(m => Regex.IsMatch(m.Name, "kill|die|death|dead", RegexOptions.IgnoreCase)))
                     Log.LogWarning("   " + m.Name);
             }
