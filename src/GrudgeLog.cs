@@ -435,7 +435,7 @@ namespace GrudgeLog
             if (player != null && owner.IsInstanceOfType(player)) return player;
 
             // For a non-static member on another type, a static field of that same type, such as
-            // an instance field, supplies the target.
+            // a singleton's instance, supplies the target.
             FieldInfo f = owner.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                                .FirstOrDefault(x => x.FieldType == owner);
             if (f != null) return f.GetValue(null);
