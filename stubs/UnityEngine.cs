@@ -37,12 +37,14 @@ namespace UnityEngine
 
     public static class Time
     {
+        static readonly DateTime processStart = Process.GetCurrentProcess().StartTime;
+
         /// <summary>
         /// Real seconds since the process started.
         /// </summary>
         public static float realtimeSinceStartup
         {
-            get { return (float)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds; }
+            get { return (float)(DateTime.Now - processStart).TotalSeconds; }
         }
     }
 
